@@ -143,7 +143,7 @@ namespace TORLANO {
             //check for instances without a type conflict, because they are exactly the same object
             foreach ( Instance instance in Avoid.GetInstances() ) {
                 if ( exceptionInstances.Contains( instance ) ) { continue; }
-                if ( Game.CurrentRoom.InstanceAtPlace( new( pos.X, yMin, pos.Y ) - size, new( pos.X, yMax, pos.Y ) + size, instance ) ) {
+                if ( Game.CurrentRoom.InstanceAtPlace( new Vector3( pos.X, yMin, pos.Y ) - size, new Vector3( pos.X, yMax, pos.Y ) + size, instance ) ) {
                     free = false;
                     break;
                 }
