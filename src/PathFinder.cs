@@ -610,16 +610,16 @@ namespace TORLANO {
                 }
             }
 
-            //set scores of neighbours of the last final nodes to max as well to prevent route errors around between both scanned areas
+            //set scores of neighbours of the last final nodes to max as well to prevent route errors around between both scanned areas (positions to avoid this time stay closed)
             for ( int i = 1; i <= 5; i++ ) {
                 if ( nodeResult_Start.Count >= i ) {
                     foreach ( Node neighbourNode in nodeResult_Start[ ^i ].Neighbours.Keys ) {
-                        neighbourNode.Score = float.MaxValue;
+                        if ( avoidPositionsOnce == null || !avoidPositionsOnce.Contains( neighbourNode.Position ) ) { neighbourNode.Score = float.MaxValue; }
                     }
                 }
                 if ( nodeResult_End.Count >= i ) {
                     foreach ( Node neighbourNode in nodeResult_End[ ^i ].Neighbours.Keys ) {
-                        neighbourNode.Score = float.MaxValue;
+                        if ( avoidPositionsOnce == null || !avoidPositionsOnce.Contains( neighbourNode.Position ) ) { neighbourNode.Score = float.MaxValue; }
                     }
                 }
             }
