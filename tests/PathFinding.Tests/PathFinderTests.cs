@@ -1,5 +1,6 @@
+using System;
 using System.Collections.Generic;
-using System.Linq;
+using System.Threading;
 using TORLANO;
 using Urho;
 using Xunit;
@@ -28,6 +29,16 @@ public class PathFinderTests {
         return new() { Position = new( x, 0, z ), Size = new( 0.5f, 0.5f, 0.5f ) };
     }
 
+    /// <summary>
+    /// Whether a route from (0, 0) ends on the node at (x, z); on an open map, false means no node is there.
+    /// </summary>
+    static bool reachable( PathFinder pathFinder, float x, float z ) {
+        return pathFinder.CreateRoute( new( 0, 0 ), new( x, z ) ) != null;
+    }
+
+    class Door : Instance { }
+    class Crate : Instance { }
+
     [Fact]
     public void CreateRouteGoesAroundTheWall() {
         PathFinder pathFinder = mapOf(
@@ -48,5 +59,201 @@ public class PathFinderTests {
         for ( int i = 1; i < route.Count; i++ ) {
             Assert.True( Methods._2D_DistanceBetweenPoints( new( route[ i - 1 ].X, 0, route[ i - 1 ].Y ), new( route[ i ].X, 0, route[ i ].Y ) ) < 1.5f );
         }
+    }
+
+    [Fact]
+    public void CreateMapAsyncBuildsOnTheWorker() {
+        PathFinder pathFinder = mapOf( ".....", "....." );
+        pathFinder.CreateMapAsync();
+        bool createdAtOnce = pathFinder.MapCreated, inProgressAtOnce = pathFinder.MapCreationInProgress;
+
+        Assert.True( SpinWait.SpinUntil( () => pathFinder.MapCreated, 5000 ) );
+        Assert.False( createdAtOnce );
+        Assert.True( inProgressAtOnce );
+        Assert.True( pathFinder.MapExists );
+        Assert.NotNull( pathFinder.CreateRoute( new( 0, 0 ), new( 4, 1 ) ) );
+        pathFinder.Destroy();
+    }
+
+    [Fact]
+    public void AutoRefreshMapMsRebuildsTheMap() {
+        PathFinder pathFinder = mapOf(
+            "..#..",
+            "..#..",
+            "....." );
+        pathFinder.TimeoutMs = 100;
+        pathFinder.CreateMap();
+        Game.CurrentRoom.Instances.Add( wallAt( 2, 2 ) );
+
+        pathFinder.AutoRefreshMapMsOffset = 10;
+        pathFinder.AutoRefreshMapMs = 50;
+        Thread.Sleep( 300 );
+        int id = pathFinder.CreateRouteAsync( new( 0, 0 ), new( 4, 0 ) );
+
+        Assert.True( SpinWait.SpinUntil( () => pathFinder.GetRouteStatus( id ) != Enums.PathFinderStatus.Busy, 5000 ) );
+        Assert.Equal( Enums.PathFinderStatus.NoRouteFound, pathFinder.GetRouteStatus( id ) );
+        Assert.Equal( 0, pathFinder.AutoRefreshMapMsOffset );
+        pathFinder.Destroy();
+    }
+
+    [Fact]
+    public void RecreateMapPartBlocksWhatChanged() {
+        PathFinder pathFinder = mapOf( ".....", ".....", "....." );
+        pathFinder.CreateMap();
+        Game.CurrentRoom.Instances.Add( wallAt( 2, 0 ) );
+        Game.CurrentRoom.Instances.Add( wallAt( 2, 1 ) );
+        Assert.Contains( new Vector2( 2, 0 ), pathFinder.CreateRoute( new( 0, 0 ), new( 4, 0 ) ) );
+
+        pathFinder.RecreateMapPart( new( 2, 0 ), new( 2, 1 ) );
+
+        List<Vector2> route = pathFinder.CreateRoute( new( 0, 0 ), new( 4, 0 ) );
+        pathFinder.Destroy();
+        Assert.Equal( new Vector2( 4, 0 ), route[ ^1 ] );
+        Assert.DoesNotContain( route, position => position.X == 2 && position.Y < 2 );
+    }
+
+    [Fact]
+    public void RecreateMapPartAsyncBlocksWhatChangedOnTheWorker() {
+        PathFinder pathFinder = mapOf( ".....", ".....", "....." );
+        pathFinder.CreateMap();
+        Game.CurrentRoom.Instances.Add( wallAt( 2, 0 ) );
+        Game.CurrentRoom.Instances.Add( wallAt( 2, 1 ) );
+
+        pathFinder.RecreateMapPartAsync( new( 2, 0 ), new( 2, 1 ) );
+        Assert.True( pathFinder.MapCreationInProgress );
+        Assert.True( SpinWait.SpinUntil( () => !pathFinder.MapCreationInProgress, 5000 ) );
+
+        List<Vector2> route = pathFinder.CreateRoute( new( 0, 0 ), new( 4, 0 ) );
+        pathFinder.Destroy();
+        Assert.DoesNotContain( route, position => position.X == 2 && position.Y < 2 );
+    }
+
+    [Fact]
+    public void AvoidPositionsOnceHoldsForOneRoute() {
+        PathFinder pathFinder = mapOf( ".....", ".....", "....." );
+        pathFinder.CreateMap();
+
+        List<Vector2> avoiding = pathFinder.CreateRoute( new( 0, 1 ), new( 4, 1 ), new() { new( 2, 1 ) } );
+        List<Vector2> again = pathFinder.CreateRoute( new( 0, 1 ), new( 4, 1 ) );
+        pathFinder.Destroy();
+
+        Assert.Equal( new Vector2( 4, 1 ), avoiding[ ^1 ] );
+        Assert.DoesNotContain( new Vector2( 2, 1 ), avoiding );
+        Assert.Contains( new Vector2( 2, 1 ), again );
+    }
+
+    [Fact]
+    public void CreateRouteAsyncReportsEachRoute() {
+        PathFinder pathFinder = mapOf(
+            "..#..",
+            "..#..",
+            "..#.." );
+        pathFinder.TimeoutMs = 100;
+        pathFinder.CreateMap();
+
+        int reachableId = pathFinder.CreateRouteAsync( new( 0, 0 ), new( 1, 2 ) );
+        int unreachableId = pathFinder.CreateRouteAsync( new( 0, 0 ), new( 4, 0 ) );
+        Assert.Equal( Enums.PathFinderStatus.Busy, pathFinder.GetRouteStatus( unreachableId + 1 ) );
+        Assert.True( SpinWait.SpinUntil( () => pathFinder.GetRouteStatus( unreachableId ) != Enums.PathFinderStatus.Busy, 5000 ) );
+        pathFinder.Destroy();
+
+        Assert.Equal( Enums.PathFinderStatus.Completed, pathFinder.GetRouteStatus( reachableId ) );
+        Assert.Equal( new Vector2( 1, 2 ), pathFinder.GetCreatedRoute( reachableId )[ ^1 ] );
+        Assert.Equal( Enums.PathFinderStatus.NoRouteFound, pathFinder.GetRouteStatus( unreachableId ) );
+        Assert.Null( pathFinder.GetCreatedRoute( unreachableId ) );
+    }
+
+    [Fact]
+    public void DestroyStopsTheSearch() {
+        PathFinder pathFinder = mapOf(
+            "..#..",
+            "..#..",
+            "..#.." );
+        pathFinder.TimeoutMs = 60000;
+        pathFinder.CreateMap();
+        int id = pathFinder.CreateRouteAsync( new( 0, 0 ), new( 4, 0 ) );
+        Thread.Sleep( 100 );
+
+        pathFinder.Destroy();
+
+        Assert.True( SpinWait.SpinUntil( () => pathFinder.GetRouteStatus( id ) != Enums.PathFinderStatus.Busy, 5000 ) );
+        Assert.Null( pathFinder.CreateRoute( new( 0, 0 ), new( 1, 0 ) ) );
+    }
+
+    [Fact]
+    public void CreateMapCoversAaToBbPlusOffset() {
+        Game.CurrentRoom = new();
+        PathFinder pathFinder = new( new( 1, 0 ), new( 4, 2 ), new( 0.5f, 0 ), 0, 1, 1 );
+        pathFinder.CreateMap();
+
+        Assert.Equal( new Vector2( 1.5f, 0 ), pathFinder.CreateRoute( new( 3.5f, 1 ), new( 1.5f, 0 ) )[ ^1 ] );
+        Assert.Null( pathFinder.CreateRoute( new( 1.5f, 0 ), new( 4.5f, 0 ) ) );
+        pathFinder.Destroy();
+    }
+
+    [Fact]
+    public void CreateRouteRefusesWhatItCannotReach() {
+        PathFinder pathFinder = mapOf(
+            ".....",
+            ".###.",
+            ".#.#.",
+            ".###." );
+        pathFinder.TimeoutMs = 100;
+        Assert.Throws<Exception>( () => pathFinder.CreateRoute( new( 0, 0 ), new( 4, 0 ) ) );
+        pathFinder.CreateMap();
+
+        Assert.Equal( new Vector2( 4, 0 ), pathFinder.CreateRoute( new( 0, 0 ), new( 4.4f, 0 ) )[ ^1 ] );
+        Assert.Null( pathFinder.CreateRoute( new( 0, 0 ), new( 4.6f, 0 ) ) );
+        Assert.Null( pathFinder.CreateRoute( new( 0, 0 ), new( 2, 2 ) ) );
+        pathFinder.Destroy();
+    }
+
+    [Fact]
+    public void AvoidPositionsAndAreasBlockNodes() {
+        PathFinder pathFinder = mapOf( ".....", ".....", "....." );
+        pathFinder.Avoid.SetPositions( new() { new( 2, 0 ), new( 3.2f, 0 ) } );
+        pathFinder.CreateMap();
+        Assert.False( reachable( pathFinder, 2, 0 ) );
+        Assert.True( reachable( pathFinder, 3, 0 ) );
+
+        pathFinder.Avoid.SetPositions( new() );
+        pathFinder.Avoid.SetAreas( new() { { new( 2, 1 ), 1 } } );
+        pathFinder.CreateMap();
+        Assert.False( reachable( pathFinder, 2, 1 ) );
+        Assert.True( reachable( pathFinder, 3, 1 ) );
+        pathFinder.Destroy();
+    }
+
+    [Fact]
+    public void AvoidInstancesAndTheirExceptions() {
+        PathFinder pathFinder = mapOf( ".....", "....." );
+        Instance avoided = wallAt( 1, 0 ), other = wallAt( 3, 0 );
+        Game.CurrentRoom.Instances.AddRange( new[] { avoided, other } );
+
+        pathFinder.Avoid.SetTypes( new() );
+        pathFinder.Avoid.SetInstances( new() { avoided } );
+        pathFinder.CreateMap();
+        Assert.False( reachable( pathFinder, 1, 0 ) );
+        Assert.True( reachable( pathFinder, 3, 0 ) );
+
+        pathFinder.Avoid.SetInstances( new() { avoided, other } );
+        pathFinder.Avoid.SetExceptionInstances( new() { other } );
+        pathFinder.CreateMap();
+        Assert.False( reachable( pathFinder, 1, 0 ) );
+        Assert.True( reachable( pathFinder, 3, 0 ) );
+
+        pathFinder.Avoid.SetInstances( new() );
+        pathFinder.Avoid.SetTypes( new() { typeof( Instance ) } );
+        pathFinder.CreateMap();
+        Assert.False( reachable( pathFinder, 1, 0 ) );
+        Assert.True( reachable( pathFinder, 3, 0 ) );
+
+        Game.CurrentRoom.Instances.Add( new Door() { Position = new( 1, 0, 1 ), Size = new( 0.5f, 0.5f, 0.5f ) } );
+        Game.CurrentRoom.Instances.Add( new Crate() { Position = new( 3, 0, 1 ), Size = new( 0.5f, 0.5f, 0.5f ) } );
+        pathFinder.Avoid.SetExceptionTypes( new() { typeof( Door ) } );
+        pathFinder.CreateMap();
+        Assert.True( reachable( pathFinder, 1, 1 ) );
+        Assert.False( reachable( pathFinder, 3, 1 ) );
+        pathFinder.Destroy();
     }
 }
