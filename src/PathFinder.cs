@@ -316,9 +316,9 @@ namespace TORLANO {
                         diagonal_NEXTclockwise = possibleNeighbourPositions.ElementAt( i + 1 ).Key;
                     }
 
-                    // If a straight position has no node, both diagonals next to it are dropped,
-                    // so a route cannot cut the corner of an obstacle.
-                    if ( !allNodes.ContainsKey( diagonal ) ) {
+                    // If a straight position has no node or a blocked one, both diagonals next to it
+                    // are dropped, so a route cannot cut the corner of an obstacle.
+                    if ( !allNodes.ContainsKey( diagonal ) || allNodes[ diagonal ].Blocked ) {
                         //remove nodes that are between an unblocked diagonal position, and an unblocked straight position to remove ""clipping"" through corners (because otherwise, there is some leniency in corners)
                         if ( allNodes.ContainsKey( diagonal_NEXTanticlockwise ) && Neighbours.ContainsKey( allNodes[ diagonal_NEXTanticlockwise ] ) ) {
                             Neighbours.Remove( allNodes[ diagonal_NEXTanticlockwise ] );

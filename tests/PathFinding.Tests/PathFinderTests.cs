@@ -107,9 +107,12 @@ public class PathFinderTests {
         pathFinder.RecreateMapPart( new( 2, 0 ), new( 2, 1 ) );
 
         List<Vector2> route = pathFinder.CreateRoute( new( 0, 0 ), new( 4, 0 ) );
-        pathFinder.Destroy();
         Assert.Equal( new Vector2( 4, 0 ), route[ ^1 ] );
         Assert.DoesNotContain( route, position => position.X == 2 && position.Y < 2 );
+        // A blocked node's corners are not cut, just as on a full rebuild where it has no node.
+        pathFinder.CreateMap();
+        Assert.Equal( pathFinder.CreateRoute( new( 0, 0 ), new( 4, 0 ) ), route );
+        pathFinder.Destroy();
     }
 
     [Fact]
@@ -178,6 +181,7 @@ public class PathFinderTests {
 
         Assert.True( SpinWait.SpinUntil( () => pathFinder.GetRouteStatus( id ) != Enums.PathFinderStatus.Busy, 5000 ) );
         Assert.Null( pathFinder.CreateRoute( new( 0, 0 ), new( 1, 0 ) ) );
+
     }
 
     [Fact]
