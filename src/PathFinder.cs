@@ -37,6 +37,7 @@ namespace TORLANO {
         /// <param name="bottomright"></param>
         public void RecreateMapPart( Vector2 topleft, Vector2 bottomright ) {
             recreatingMapPart = true;
+            using Lock.Scope nodesScope = lockObject_nodes.EnterScope();
 
             //update the blocked state of nodes within area
             foreach ( Vector2 pos in nodes.Keys ) {
@@ -73,6 +74,7 @@ namespace TORLANO {
             createMap();
         }
         private void createMap() {
+            using Lock.Scope nodesScope = lockObject_nodes.EnterScope();
             mapCompleted = false;
 
             nodes.Clear();
@@ -340,6 +342,7 @@ namespace TORLANO {
         float spaceBetweenNodes;
         float reductionFactor = 0.89f;
         Dictionary<Vector2, Node> nodes = new();
+        Lock lockObject_nodes = new();
         /// <summary>
         /// Maximum time the pathfinder will be allowed to execute to try and find a route to here.
         /// </summary>
@@ -475,6 +478,8 @@ namespace TORLANO {
             if ( !mapCompleted ) {
                 throw new Exception( "Kan geen route creëren wanneer er nog geen map is gemaakt. Gebruik CreateMap() eerst." );
             }
+            // The nodes and their scores are shared with the worker, so a route holds them until it returns.
+            using Lock.Scope nodesScope = lockObject_nodes.EnterScope();
 
             //
             //position to nodes

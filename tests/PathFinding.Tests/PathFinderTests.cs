@@ -51,6 +51,12 @@ public class PathFinderTests {
         Assert.True( pathFinder.MapCreated && pathFinder.MapExists );
 
         List<Vector2> route = pathFinder.CreateRoute( new( 1, 1 ), new( 5, 1 ) );
+        // The worker rebuilding parts of the map and running queued routes leaves a route made here alike.
+        for ( int i = 0; i < 50; i++ ) {
+            pathFinder.RecreateMapPartAsync( Vector2.Zero, new( 7, 5 ) );
+            pathFinder.CreateRouteAsync( new( 0, 0 ), new( 6, 0 ) );
+            Assert.Equal( route, pathFinder.CreateRoute( new( 1, 1 ), new( 5, 1 ) ) );
+        }
         pathFinder.Destroy();
 
         Assert.Equal( new Vector2( 1, 1 ), route[ 0 ] );
