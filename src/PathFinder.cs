@@ -637,6 +637,10 @@ namespace TORLANO {
             //determine actual route
             //
             List<Node> finalNodes = scan( nodes[ nodeStart ], nodes[ nodeEnd ], float.MaxValue, out bool _, true );
+            // A Destroy() during the search leaves the scans cut short, so no route is given.
+            if ( destroy ) {
+                return null;
+            }
 
             foreach ( Node resultNode in finalNodes ) {
                 route.Add( resultNode.Position );

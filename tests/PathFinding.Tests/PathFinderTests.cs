@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
 using System.Threading;
 using TORLANO;
 using Urho;
@@ -188,6 +190,21 @@ public class PathFinderTests {
         Assert.True( SpinWait.SpinUntil( () => pathFinder.GetRouteStatus( id ) != Enums.PathFinderStatus.Busy, 5000 ) );
         Assert.Null( pathFinder.CreateRoute( new( 0, 0 ), new( 1, 0 ) ) );
 
+        // A Destroy() at any moment of a route's search gives null or the route that an undisturbed search gives.
+        Game.CurrentRoom = new();
+        List<Vector2> undisturbed = null;
+        long routeTicks = 0;
+        for ( int i = 0; i <= 50; i++ ) {
+            PathFinder destroyed = new( Vector2.Zero, new( 12, 12 ), Vector2.Zero, 0, 1, 1 );
+            destroyed.CreateMap();
+            Stopwatch sinceStart = Stopwatch.StartNew();
+            long destroyAt = routeTicks * i / 50;
+            if ( i > 0 ) { new Thread( () => { while ( sinceStart.ElapsedTicks < destroyAt ) { } destroyed.Destroy(); } ).Start(); }
+            List<Vector2> route = destroyed.CreateRoute( new( 0, 0 ), new( 11, 11 ) );
+            if ( i == 0 ) { routeTicks = sinceStart.ElapsedTicks; undisturbed = route; }
+            destroyed.Destroy();
+            Assert.True( route == null || route.SequenceEqual( undisturbed ) );
+        }
     }
 
     [Fact]
