@@ -304,30 +304,30 @@ namespace TORLANO {
                 // The even indices are the straight positions and the odd ones are diagonals, as
                 // the initializer comments say. Index 7 wraps back to 0.
                 for ( int i = 0; i < 8; i += 2 ) {
-                    Vector2 diagonal = possibleNeighbourPositions.ElementAt( i ).Key;
-                    Vector2 diagonal_NEXTanticlockwise;
+                    Vector2 straight = possibleNeighbourPositions.ElementAt( i ).Key;
+                    Vector2 diagonalAnticlockwise;
                     if ( i == 0 ) {
-                        diagonal_NEXTanticlockwise = possibleNeighbourPositions.ElementAt( 7 ).Key;
+                        diagonalAnticlockwise = possibleNeighbourPositions.ElementAt( 7 ).Key;
                     } else {
-                        diagonal_NEXTanticlockwise = possibleNeighbourPositions.ElementAt( i - 1 ).Key;
+                        diagonalAnticlockwise = possibleNeighbourPositions.ElementAt( i - 1 ).Key;
                     }
-                    Vector2 diagonal_NEXTclockwise;
+                    Vector2 diagonalClockwise;
                     if ( i == 7 ) {
-                        diagonal_NEXTclockwise = possibleNeighbourPositions.ElementAt( 0 ).Key;
+                        diagonalClockwise = possibleNeighbourPositions.ElementAt( 0 ).Key;
                     } else {
-                        diagonal_NEXTclockwise = possibleNeighbourPositions.ElementAt( i + 1 ).Key;
+                        diagonalClockwise = possibleNeighbourPositions.ElementAt( i + 1 ).Key;
                     }
 
                     // If a straight position has no node or a blocked one, both diagonals next to it
                     // are dropped, so a route cannot cut the corner of an obstacle.
-                    if ( !allNodes.ContainsKey( diagonal ) || allNodes[ diagonal ].Blocked ) {
+                    if ( !allNodes.ContainsKey( straight ) || allNodes[ straight ].Blocked ) {
                         //remove nodes that are between an unblocked diagonal position, and an unblocked straight position to remove ""clipping"" through corners (because otherwise, there is some leniency in corners)
-                        if ( allNodes.ContainsKey( diagonal_NEXTanticlockwise ) && Neighbours.ContainsKey( allNodes[ diagonal_NEXTanticlockwise ] ) ) {
-                            Neighbours.Remove( allNodes[ diagonal_NEXTanticlockwise ] );
+                        if ( allNodes.ContainsKey( diagonalAnticlockwise ) && Neighbours.ContainsKey( allNodes[ diagonalAnticlockwise ] ) ) {
+                            Neighbours.Remove( allNodes[ diagonalAnticlockwise ] );
                         }
 
-                        if ( allNodes.ContainsKey( diagonal_NEXTclockwise ) && Neighbours.ContainsKey( allNodes[ diagonal_NEXTclockwise ] ) ) {
-                            Neighbours.Remove( allNodes[ diagonal_NEXTclockwise ] );
+                        if ( allNodes.ContainsKey( diagonalClockwise ) && Neighbours.ContainsKey( allNodes[ diagonalClockwise ] ) ) {
+                            Neighbours.Remove( allNodes[ diagonalClockwise ] );
                         }
                     }
                 }
