@@ -179,14 +179,14 @@ namespace TORLANO {
             routeCounter++;
 
             lock ( lockObject_routesToCreate ) {
-                List<Vector2>[] obj = new List<Vector2>[2];
+                List<Vector2>[] routeToCreate = new List<Vector2>[2];
 
-                obj[0] = new List<Vector2>() { start, destination };
-                obj[1] = pointsToAvoidAdditionally;
+                routeToCreate[0] = new List<Vector2>() { start, destination };
+                routeToCreate[1] = pointsToAvoidAdditionally;
 
-                // obj[0] holds the start and destination, and obj[1] holds the optional positions
-                // to avoid, which may be null.
-                routesToCreate.Add( id, obj );
+                // routeToCreate[0] holds the start and destination, and routeToCreate[1] holds the
+                // optional positions to avoid, which may be null.
+                routesToCreate.Add( id, routeToCreate );
             }
 
             return id;
@@ -441,25 +441,25 @@ namespace TORLANO {
 
 
 
-                int tryToRetrieveIDTO = -1;
-                List<Vector2> tryToRetrieveStartTO = null;
-                List<Vector2> tryToRetrieveDestTO = null;
+                int routeId = -1;
+                List<Vector2> startAndDestination = null;
+                List<Vector2> positionsToAvoid = null;
                 lock ( lockObject_routesToCreate ) {
                    if ( routesToCreate.Count > 0 ) {
                        //we'll just do first one
-                       tryToRetrieveIDTO = routesToCreate.ElementAt( 0 ).Key;
-                       tryToRetrieveStartTO = routesToCreate.ElementAt( 0 ).Value[ 0 ];
-                       tryToRetrieveDestTO = routesToCreate.ElementAt( 0 ).Value[ 1 ];
-                       routesToCreate.Remove( tryToRetrieveIDTO );
+                       routeId = routesToCreate.ElementAt( 0 ).Key;
+                       startAndDestination = routesToCreate.ElementAt( 0 ).Value[ 0 ];
+                       positionsToAvoid = routesToCreate.ElementAt( 0 ).Value[ 1 ];
+                       routesToCreate.Remove( routeId );
                    }
                 }
 
-                if ( tryToRetrieveIDTO != -1 ) {
+                if ( routeId != -1 ) {
                    // The route runs on this worker thread, so it uses the same node data as the
                    // map rebuilds without racing them.
-                   List<Vector2> createdRoute = CreateRoute( tryToRetrieveStartTO[ 0 ], tryToRetrieveStartTO[ 1 ], tryToRetrieveDestTO );
+                   List<Vector2> createdRoute = CreateRoute( startAndDestination[ 0 ], startAndDestination[ 1 ], positionsToAvoid );
                    lock ( lockObject_completedRoutes ) {
-                       completedRoutesAsync.Add( tryToRetrieveIDTO, createdRoute );
+                       completedRoutesAsync.Add( routeId, createdRoute );
                    }
                 }
 
